@@ -54,7 +54,7 @@ namespace S3Downloader
         }
 
 
-        private bool DownloadProgress(long? arg1, long arg2, double? progressPercentage)
+        private bool DownloadProgress(long? totalDownloadSize, long totalBytesRead, double? progressPercentage)
         {
             if (progressPercentage != null)
             {
