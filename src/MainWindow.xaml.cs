@@ -36,7 +36,7 @@ namespace S3Downloader
                 args = File.ReadAllText(paramsPath).Split(' ');
             }
 
-            IsCzVerze = args.Length > 0 && args[0] == "/SK" ? false : true;
+            IsCzVerze = !(args.Length > 0 && args[0] == "/SK");
             ZkratkaStatu = IsCzVerze ? "cz" : "sk";
 
             if (IsCzVerze && args.Length > 0)
@@ -99,7 +99,7 @@ namespace S3Downloader
                 {
                     var result = downloader.Download(url, filename, DownloadProgress).Result;
 
-                    if (result == true)
+                    if (result)
                     {
                         ProcessStartInfo startInfo = new ProcessStartInfo(filename);
                         if (ParamWithCode!=string.Empty)
